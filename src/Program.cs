@@ -22,7 +22,7 @@ namespace update {
         private static extern uint
         GetPrivateProfileSection(string lpApplicationName, IntPtr lpReturnedString, uint nSize, string lpFileName);
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         private static extern uint
         WritePrivateProfileSection(string lpApplicationName, string lpEntryString, string lpFileName);
 
