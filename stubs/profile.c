@@ -132,7 +132,6 @@ static size_t length16(const uint16_t *s) { size_t n = 0; while (s[n]) n++; retu
 
 /* The three strings arrive as UTF-16; list holds the entries, each ending in a NUL, and ends in
  * a second NUL. */
-
 unsigned WritePrivateProfileSection(const uint16_t *section, const uint16_t *list, const uint16_t *file) {
     size_t n = 0;
     int count = 0;
