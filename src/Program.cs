@@ -54,7 +54,7 @@ namespace update {
 
             // Reading stops at the first null slot, which GetData leaves after its last filled
             // entry; the fixed sizes cap input at 100 Info and 1000 File lines, and any extra line
-            // throws inside GetData's catch.
+            // makes GetData show the error and leave no Info entries.
             foreach (string[] info in appInfos) {
                 if (info == null) {
                     break;
@@ -132,7 +132,9 @@ namespace update {
                     infile.Close();
                 }
             } catch (Exception ex) {
-                ex.ToString();
+                // An unreadable file, or more lines than the arrays hold, leaves no instructions.
+                Array.Clear(appInfos, 0, appInfos.Length);
+                DispInfo("ｱｯﾌﾟﾃﾞｰﾄ情報ﾌｧｲﾙの読み込みに失敗しました。" + "\n" + ex.Message);
                 return;
             }
         }
@@ -165,8 +167,13 @@ namespace update {
                     }
                     if (verRead < info.appVersion) {
                         RegistryKey softinfoKey = Registry.LocalMachine.OpenSubKey(subKeyPath + @"\" + verKey);
-                        // This throws if the value is missing, and nothing here catches it.
-                        info.appLocation = softinfoKey.GetValue("AdproLocation").ToString();
+                        object location = softinfoKey.GetValue("AdproLocation");
+                        softinfoKey.Close();
+                        // A version key without its location is skipped.
+                        if (location == null) {
+                            continue;
+                        }
+                        info.appLocation = location.ToString();
                         info.appAllLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                         info.appUserLocation = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                         info.doUpdate = true;
@@ -176,6 +183,7 @@ namespace update {
                         continue;
                     }
                 }
+                softTopKey.Close();
             }
         }
 
@@ -355,8 +363,8 @@ namespace update {
 
         /// <summary>
         /// The file is read directly as Shift-JIS instead of through the profile API, so whole
-        /// "key=value" lines are kept in file order. The section ends at the first later line that
-        /// contains "[" and is not a ";" comment.
+        /// lines, comments too and blank ones left out, are kept in file order. The section ends at
+        /// the first later line that contains "[" and is not a ";" comment.
         /// </summary>
         static private bool GetPrivateProfileStringByValueString(UpdateFile file, List<string> keys) {
             bool sectionflg = false;
@@ -376,7 +384,7 @@ namespace update {
                     if (!sectionflg) {
                         continue;
                     }
-                    if (line.Contains("=")) {
+                    if (line.Trim().Length > 0) {
                         keys.Add(line);
                     }
                 }

@@ -33,6 +33,8 @@ static char *skip_blank(line_t l) {
     return p;
 }
 
+static int is_blank(line_t l) { char *p = skip_blank(l); return p == l.s + l.len || *p == '\r' || *p == '\n'; }
+
 static int is_header(line_t l) { char *p = skip_blank(l); return p < l.s + l.len && *p == '['; }
 
 static int is_section(line_t l, const char *section) {
@@ -57,8 +59,9 @@ static int is_key(line_t l, const char *entry) {
 
 /*
  * Writes the entries ("key=value", CP932) into [section] of the INI file at path: with all set
- * they replace every entry of the section, else the one entry replaces the entry of its key or
- * is added at the end of the section. A missing section is appended, a missing file created.
+ * they replace every line of the section but blank ones, else the one entry replaces the entry
+ * of its key or is added at the end of the section. A missing section is appended, a missing
+ * file created.
  * Returns 1 when the file was written, 0 when it could not be.
  */
 static unsigned write_entries(const char *path, const char *section, char **entries, int n, int all) {
@@ -88,7 +91,7 @@ static unsigned write_entries(const char *path, const char *section, char **entr
         if (is_header(lines[i])) {
             if (sec >= 0) break;
             if (is_section(lines[i], section)) at = sec = i;
-        } else if (sec >= 0 && is_entry(lines[i])) {
+        } else if (sec >= 0 && (all ? !is_blank(lines[i]) : is_entry(lines[i]))) {
             if (!replaced) at = i;
             if (all || (!replaced && is_key(lines[i], entries[0]))) {
                 drop[i] = 1;
