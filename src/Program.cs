@@ -351,9 +351,13 @@ namespace update {
                     // This closing null, together with the string terminator added by marshalling,
                     // forms the double null that ends the list.
                     updval.Append("\0");
-                    WritePrivateProfileSection(file.appName, updval.ToString(), file.toFilePath);
+                    if (WritePrivateProfileSection(file.appName, updval.ToString(), file.toFilePath) == 0) {
+                        throw new IOException();
+                    }
                 } else {
-                    WritePrivateProfileString(file.appName, file.keyName, file.value, file.toFilePath);
+                    if (WritePrivateProfileString(file.appName, file.keyName, file.value, file.toFilePath) == 0) {
+                        throw new IOException();
+                    }
                 }
                 LogInfo(@"INIﾌｧｲﾙを変更しました。" + "\t" + file.toFilePath + "\t[" + file.appName + "]\t[" + file.keyName + "]\t[" + file.value + "]");
             } catch (Exception ex) {

@@ -39,6 +39,10 @@ namespace update.Tests {
             return path;
         }
 
+        /// <summary>With this set, Run answers each message box with Enter and counts it in Answered.</summary>
+        public bool AnswerMessages;
+        public int Answered;
+
         /// <summary>Runs update.exe over the given update.txt lines and returns the log.</summary>
         public string Run(params string[] lines) {
             File.WriteAllLines(Path.Combine(App, "update.txt"), lines);
@@ -51,9 +55,12 @@ namespace update.Tests {
             start.EnvironmentVariables["TMPDIR"] = Temp;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = User;
             using (var process = Process.Start(start)) {
-                if (!process.WaitForExit(60000)) {
-                    process.Kill();
-                    Assert.Fail("update.exe did not close: a message box is waiting");
+                for (Answered = 0; !process.WaitForExit(AnswerMessages ? 3000 : 60000); Answered++) {
+                    if (!AnswerMessages || Answered == 10) {
+                        process.Kill();
+                        Assert.Fail("update.exe did not close: a message box is waiting");
+                    }
+                    Process.Start("xdotool", "key Return").WaitForExit();
                 }
                 Assert.Equal(0, process.ExitCode);
             }

@@ -130,9 +130,13 @@ namespace update.Tests {
             run.Register("AppX", "1.0", run.Program);
             string ini = Path.Combine(run.Program, "app.ini");
             UpdateRun.WriteIni(ini, "[Other]\r\nMode=old\r\n\r\n[Opt]\r\n; 設定\r\nMode=old\r\n\r\n");
+            run.AnswerMessages = true;
 
-            string log = run.Run(Info, "File,I,P,F,C,,app.ini,Opt,Mode,new", "File,I,P,F,C,,app.ini,Opt,Added,値");
+            string log = run.Run(Info, "File,I,P,F,C,,app.ini,Opt,Mode,new", "File,I,P,F,C,,app.ini,Opt,Added,値",
+                "File,I,P,F,C,,absent\\app.ini,Opt,Mode,new");
 
+            Assert.True(run.Answered > 0);
+            Assert.DoesNotContain("absent", log);
             Assert.Equal("[Other]\r\nMode=old\r\n\r\n[Opt]\r\n; 設定\r\nMode=new\r\nAdded=値\r\n\r\n", UpdateRun.ReadIni(ini));
             Assert.Contains("INIﾌｧｲﾙを変更しました。\t" + run.Program + "\\app.ini" + "\t[Opt]\t[Added]\t[値]", log);
         }
