@@ -368,7 +368,7 @@ namespace update {
         /// <summary>
         /// The file is read directly as Shift-JIS instead of through the profile API, so whole
         /// lines, comments too and blank ones left out, are kept in file order. The section ends at
-        /// the first later line that contains "[" and is not a ";" comment.
+        /// the first later line that begins with "[", blanks aside.
         /// </summary>
         static private bool GetPrivateProfileStringByValueString(UpdateFile file, List<string> keys) {
             bool sectionflg = false;
@@ -377,7 +377,7 @@ namespace update {
             using (var sr = new StreamReader(file.toFilePath, enc)) {
                 var line = "";
                 while ((line = sr.ReadLine()) != null) {
-                    if (sectionflg & !line.StartsWith(";") & line.Contains("[")) {
+                    if (sectionflg & !line.StartsWith(";") & line.TrimStart().StartsWith("[")) {
                         sectionflg = false;
                         break;
                     }

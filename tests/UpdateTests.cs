@@ -147,11 +147,11 @@ namespace update.Tests {
             run.Register("AppX", "1.0", run.Program);
             string ini = Path.Combine(run.Program, "app.ini");
             const string other = "[Other]\r\nX_Ver.1.0_S/N:9=abc\r\n\r\n";
-            UpdateRun.WriteIni(ini, other + "[Lic]\r\nX_Ver.1.0_S/N:9=abc\r\nY_Ver.1.0_S/N:7=zzz\r\n名前=日本語\r\n\r\n[Opt]\r\nMode=old\r\n");
+            UpdateRun.WriteIni(ini, other + "[Lic]\r\nX_Ver.1.0_S/N:9=abc\r\n名前=[日本語]\r\nY_Ver.1.0_S/N:7=zzz\r\n\r\n[Opt]\r\nMode=old\r\n");
 
             run.Run(Info, "File,V,P,F,C,,app.ini,Lic,X,2.0,abc");
 
-            Assert.Equal(other + "[Lic]\r\nX_Ver.2.0_S/N:9=abc\r\nY_Ver.1.0_S/N:7=zzz\r\n名前=日本語\r\n\r\n[Opt]\r\nMode=old\r\n",
+            Assert.Equal(other + "[Lic]\r\nX_Ver.2.0_S/N:9=abc\r\n名前=[日本語]\r\nY_Ver.1.0_S/N:7=zzz\r\n\r\n[Opt]\r\nMode=old\r\n",
                 UpdateRun.ReadIni(ini));
         }
 
