@@ -325,6 +325,7 @@ namespace update {
         static private void doIniChg(UpdateFile file) {
             List<string> keys = new List<string>();
             try {
+                uint written;
                 // The whole section is read, rebuilt and written back in one go;
                 // WritePrivateProfileSection replaces every entry in it and needs a null-separated
                 // list that ends in a double null.
@@ -351,13 +352,12 @@ namespace update {
                     // This closing null, together with the string terminator added by marshalling,
                     // forms the double null that ends the list.
                     updval.Append("\0");
-                    if (WritePrivateProfileSection(file.appName, updval.ToString(), file.toFilePath) == 0) {
-                        throw new IOException();
-                    }
+                    written = WritePrivateProfileSection(file.appName, updval.ToString(), file.toFilePath);
                 } else {
-                    if (WritePrivateProfileString(file.appName, file.keyName, file.value, file.toFilePath) == 0) {
-                        throw new IOException();
-                    }
+                    written = WritePrivateProfileString(file.appName, file.keyName, file.value, file.toFilePath);
+                }
+                if (written == 0) {
+                    throw new IOException();
                 }
                 LogInfo(@"INIﾌｧｲﾙを変更しました。" + "\t" + file.toFilePath + "\t[" + file.appName + "]\t[" + file.keyName + "]\t[" + file.value + "]");
             } catch (Exception ex) {
@@ -377,7 +377,7 @@ namespace update {
             using (var sr = new StreamReader(file.toFilePath, enc)) {
                 var line = "";
                 while ((line = sr.ReadLine()) != null) {
-                    if (sectionflg & !line.StartsWith(";") & line.TrimStart().StartsWith("[")) {
+                    if (sectionflg & line.TrimStart().StartsWith("[")) {
                         sectionflg = false;
                         break;
                     }
