@@ -247,7 +247,7 @@ namespace update {
                                     File.Delete(file.toFilePath);
                                     LogInfo("ﾌｧｲﾙを削除しました。\t" + file.toFilePath);
                                 } catch (Exception ex) {
-                                    DispInfo("ﾌｧｲﾙの削除に失敗しました。\n" + file.toFilePath + ("\n" + ex.Message));
+                                    DispInfo("ﾌｧｲﾙの削除に失敗しました。\n" + file.toFilePath + "\n" + ex.Message);
                                 }
                             } else {
                                 // A file that is already absent is logged as deleted, so a rerun
@@ -315,7 +315,7 @@ namespace update {
                     LogInfo("最新のﾌｧｲﾙが存在します。\t" + toPath);
                 }
             } catch (Exception ex) {
-                DispInfo("ﾌｧｲﾙのｺﾋﾟｰに失敗しました。" + "\n" + toPath + ("\n" + ex.Message));
+                DispInfo("ﾌｧｲﾙのｺﾋﾟｰに失敗しました。" + "\n" + toPath + "\n" + ex.Message);
             }
         }
 
@@ -361,7 +361,7 @@ namespace update {
                 }
                 LogInfo(@"INIﾌｧｲﾙを変更しました。" + "\t" + file.toFilePath + "\t[" + file.appName + "]\t[" + file.keyName + "]\t[" + file.value + "]");
             } catch (Exception ex) {
-                DispInfo("INIﾌｧｲﾙの変更に失敗しました。" + "\n" + file.toFilePath + ("\n" + ex.Message));
+                DispInfo("INIﾌｧｲﾙの変更に失敗しました。" + "\n" + file.toFilePath + "\n" + ex.Message);
             }
         }
 
