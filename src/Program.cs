@@ -405,15 +405,15 @@ namespace update {
             // across runs; write failures are ignored so that logging never stops an update.
             string strLogPath = Path.GetTempPath() + Path.GetFileNameWithoutExtension(Application.ExecutablePath) + ".log";
             try {
-                using (var sr = System.IO.File.AppendText(strLogPath)) {
+                using (var sw = System.IO.File.AppendText(strLogPath)) {
                     // The "end." marker is written as the log's own path, so the last line shows
                     // where the log is kept.
                     if (msg.Equals("end.")) {
-                        sr.WriteLine(DateTime.Now.ToString() + "\t" + "(" + strLogPath + ")");
+                        sw.WriteLine(DateTime.Now.ToString() + "\t" + "(" + strLogPath + ")");
                     } else {
-                        sr.WriteLine(DateTime.Now.ToString() + "\t" + msg);
+                        sw.WriteLine(DateTime.Now.ToString() + "\t" + msg);
                     }
-                    sr.Close();
+                    sw.Close();
                 }
             } catch (Exception ex) {
                 ex.ToString();
