@@ -66,16 +66,14 @@ namespace update {
                     if (file == null) {
                         break;
                     }
-                    UpdateFile updatefile = new UpdateFile(file);
-                    ListFiles.Add(updatefile);
+                    ListFiles.Add(new UpdateFile(file));
                 }
                 // Copying into an array and then clearing the shared list keeps each UpdateInfo's
                 // files separate from the next iteration.
                 UpdateFile[] updatefiles = new UpdateFile[ListFiles.Count];
                 ListFiles.CopyTo(updatefiles);
                 ListFiles.Clear();
-                UpdateInfo updateInfo = new UpdateInfo(info, updatefiles);
-                UpdateInfos.Add(updateInfo);
+                UpdateInfos.Add(new UpdateInfo(info, updatefiles));
             }
 
             //引数のアプリケーション分のアプリケーションが対象かどうか調査する
@@ -372,9 +370,8 @@ namespace update {
         /// </summary>
         static private bool GetPrivateProfileStringByValueString(UpdateFile file, List<string> keys) {
             bool sectionflg = false;
-            var enc = Encoding.GetEncoding("shift_jis");
             keys.Clear();
-            using (var sr = new StreamReader(file.toFilePath, enc)) {
+            using (var sr = new StreamReader(file.toFilePath, Encoding.GetEncoding("shift_jis"))) {
                 var line = "";
                 while ((line = sr.ReadLine()) != null) {
                     if (sectionflg & line.TrimStart().StartsWith("[")) {
